@@ -43,7 +43,7 @@ namespace ConsoleApp1
             byte[] bReadBuff = new byte[1500];
             byte[] tmac = new byte[6];
             string mac = "";
-            string findmacatfilepath = String.Format("{0}\\findmac.txt", Directory.GetCurrentDirectory());
+            string findmacatfilepath = Path.Combine(Directory.GetCurrentDirectory(), "findmac.txt");
 
             while (true)
             {               
@@ -129,7 +129,7 @@ namespace ConsoleApp1
                 // executable instead.
                 if (!File.Exists(batName))
                 {
-                    batPath = String.Format("{0}\\{1}", AppDomain.CurrentDomain.BaseDirectory, batName);
+                    batPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, batName);
                 }
                 else
                 {
