@@ -86,11 +86,11 @@ namespace ConsoleApp1
                     {
                         File.Delete(findmacatfilepath);
                     }
-                    FileStream _v3 = new FileStream(findmacatfilepath, FileMode.Create);
-                    StreamWriter _v4 = new StreamWriter(_v3);
-                    _v4.Write(mac);
-                    _v4.Close();
-                    _v3.Dispose();
+                    FileStream fileStream = new FileStream(findmacatfilepath, FileMode.Create);
+                    StreamWriter writer = new StreamWriter(fileStream);
+                    writer.Write(mac);
+                    writer.Close();
+                    fileStream.Dispose();
                     break;
                 }
                 else
@@ -143,12 +143,12 @@ namespace ConsoleApp1
                 }
                 Console.WriteLine(String.Format("[INF] {0}", batPath));
                 Thread.Sleep(2000);
-                Process _v = new Process();
-                _v.StartInfo.FileName = batPath;
+                Process process = new Process();
+                process.StartInfo.FileName = batPath;
                 // The batch script receives the MAC in dash form, for example 00-0D-E0-12-34-56,
                 // as its first argument.
-                _v.StartInfo.Arguments = mac;
-                _v.Start();
+                process.StartInfo.Arguments = mac;
+                process.Start();
             }
         }
     }
